@@ -237,7 +237,7 @@ namespace Telemetry.BL.Updater
             if (File.Exists(_zipArchivePath)) File.Delete(_zipArchivePath);
             if (Directory.Exists(_tmpPath)) DirectoryUtils.DeleteDirectory(_tmpPath);
             if (Directory.Exists(_backupPath)) DirectoryUtils.DeleteDirectory(_backupPath);
-            if (Directory.Exists(_appPath)) DirectoryUtils.DeleteDirectory(_appPath);
+            if (Directory.Exists(_extractPath)) DirectoryUtils.DeleteDirectory(_extractPath);
         }
     }
 }

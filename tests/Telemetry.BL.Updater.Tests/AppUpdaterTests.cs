@@ -63,6 +63,16 @@ namespace Telemetry.BL.Updater.Tests
         }
 
         [Fact]
+        public void UpdateAndRunKeepsRestoredVersionWhereNewOneLacksExe()
+        {
+            WriteApp(_appPath, "2.0");
+            AddVersion("3.0", false);
+            Assert.True(CreateUpdater().UpdateAndRun());
+            Assert.True(File.Exists(_appPath + "App.exe"));
+            Assert.Contains("\"2.0\"", Config(_appPath));
+        }
+
+        [Fact]
         public void CleanupTempDataRemovesZipTempAndBackup()
         {
             WriteApp(_appPath, "1.0");
