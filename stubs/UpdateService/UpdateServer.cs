@@ -26,11 +26,12 @@ namespace UpdateService
             var listener = new HttpListener();
             listener.Prefixes.Add(prefix);
             listener.Start();
+            var basePath = new Uri(prefix).AbsolutePath;
             Task.Run(() =>
             {
                 while (listener.IsListening)
                 {
-                    Answer(listener.GetContext(), new Uri(prefix).AbsolutePath, versionsPath);
+                    Answer(listener.GetContext(), basePath, versionsPath);
                 }
             });
             return listener;
