@@ -198,21 +198,28 @@ namespace Telemetry.BL.Updater
                 return false;
             }
 
-            if (!DirectoryUtils.DeleteDirectory(_tmpPath)) return false;
+            try
+            {
+                if (!DirectoryUtils.DeleteDirectory(_tmpPath)) return false;
 
-            // Если нет папки для загрузки и распаковки, то создаем её
-            if (!Directory.Exists(_tmpPath)) Directory.CreateDirectory(_tmpPath);
+                // Если нет папки для загрузки и распаковки, то создаем её
+                if (!Directory.Exists(_tmpPath)) Directory.CreateDirectory(_tmpPath);
 
-            // Если уже имеется архив предыдущей версии, удаляем его
-            if (File.Exists(_zipArchivePath)) File.Delete(_zipArchivePath);
+                // Если уже имеется архив предыдущей версии, удаляем его
+                if (File.Exists(_zipArchivePath)) File.Delete(_zipArchivePath);
 
-            // Записываем полученный архив во временную папку
-            File.WriteAllBytes(_zipArchivePath, bytes);
+                // Записываем полученный архив во временную папку
+                File.WriteAllBytes(_zipArchivePath, bytes);
 
-            // Распаковываем актуальный архив в папку
-            ZipFile.ExtractToDirectory(_zipArchivePath, _extractPath);
+                // Распаковываем актуальный архив в папку
+                ZipFile.ExtractToDirectory(_zipArchivePath, _extractPath);
 
-            return true;
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         private bool CreateBackup()

@@ -28,12 +28,16 @@ namespace Telemetry.BL.Updater.Tests
         }
 
         [Fact]
-        public void UpdateKeepsAppWhenServiceIsUnreachable()
+        public void UpdateKeepsAppWhenDownloadFails()
         {
             WriteApp(_appPath, "1.0");
             var updater = new AppUpdater("http://127.0.0.1:" + FreePort() + "/update", _tmpPath, _appPath, "App");
             Assert.True(updater.CheckNeedToUpdate());
             Assert.False(updater.Update());
+            Assert.Contains("\"1.0\"", Config(_appPath));
+            // Получен не архив
+            File.WriteAllText(_root + "versions/2.0.zip", "no zip");
+            Assert.True(CreateUpdater().UpdateAndRun());
             Assert.Contains("\"1.0\"", Config(_appPath));
         }
 
