@@ -36,7 +36,7 @@ namespace Telemetry.BL.Updater.Tests
             Assert.False(updater.Update());
             Assert.Contains("\"1.0\"", Config(_appPath));
             // Получен не архив
-            File.WriteAllText(_root + "versions/2.0.zip", "no zip");
+            File.WriteAllText(_versionsPath + "2.0.zip", "no zip");
             Assert.True(CreateUpdater().UpdateAndRun());
             Assert.Contains("\"1.0\"", Config(_appPath));
         }

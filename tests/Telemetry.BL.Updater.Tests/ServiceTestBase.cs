@@ -14,7 +14,7 @@ namespace Telemetry.BL.Updater.Tests
         protected readonly string _serviceUri = "http://127.0.0.1:" + FreePort() + "/update";
         protected readonly string _tmpPath;
         protected readonly string _appPath;
-        private readonly string _versionsPath;
+        protected readonly string _versionsPath;
         private readonly HttpListener _listener;
 
         protected ServiceTestBase()
