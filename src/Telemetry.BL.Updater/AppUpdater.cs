@@ -109,7 +109,7 @@ namespace Telemetry.BL.Updater
 
             Console.WriteLine();
             
-            // Попытка загрузить новую версссию
+            // Попытка загрузить новую версию
             Console.WriteLine("Downloading new version...");
             var result = DownloadActualVersion(_actualVersion);
 
